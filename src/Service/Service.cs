@@ -76,19 +76,17 @@ namespace Service
 
             Log("-------------------------------", w);
             Log("Service Log File: " + serviceLogFile, w);
-            // Runs before the StartInfo fields are assigned, so procFileName and procArguments are
-            // logged empty here.
+            proc.StartInfo.WorkingDirectory = workingDir;
+            proc.StartInfo.FileName = gatewayJavaHome + "\\bin\\java.exe";
+            // Resulting command line: feature flags, then JVM options, then the classpath and
+            // main class last, because the JVM treats anything after the main class as program
+            // arguments.
+            proc.StartInfo.Arguments = gatewayFeatures + " " + gatewayOpts + " " + gatewayJavaOpts;
             LogServiceConfig();
             Log("Starting KWIC service ...", w);
             try
             {
                 // Invoke gateway
-                proc.StartInfo.WorkingDirectory = workingDir;
-                proc.StartInfo.FileName = gatewayJavaHome + "\\bin\\java.exe";
-                // Resulting command line: feature flags, then JVM options, then the classpath and
-                // main class last, because the JVM treats anything after the main class as program
-                // arguments.
-                proc.StartInfo.Arguments = gatewayFeatures + " " + gatewayOpts + " " + gatewayJavaOpts;
                 proc.StartInfo.UseShellExecute = false;
                 proc.StartInfo.CreateNoWindow = true;
                 proc.EnableRaisingEvents = true;
