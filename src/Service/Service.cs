@@ -137,13 +137,14 @@ namespace Service
                 noEvents = true;
                 Log("Sending stop signal ... ", w);
                 proc.Kill();
-                // Reading ExitCode straight after Kill can throw if the process has not finished
-                // exiting yet. That throw lands in the catch below.
+                // Kill does not wait for the process to end, and ExitCode can only be read once it
+                // has.
+                proc.WaitForExit();
                 int procExitCode = proc.ExitCode;
                 Log("Post proc. Exit Code: " + procExitCode, w);
                 Log("-------------------------------", w);
                 Log("-------------------------------", w);
-                w.Close();
+                // The writer is left open: GatewayExited can still be logging on another thread.
             }
             catch (Exception e)
             {
