@@ -21,11 +21,15 @@ namespace Service.Tests
         readonly string outputFile;
         readonly Process mono;
 
-        public ServiceRun(IDictionary<string, string> env, string args = "")
+        public ServiceRun(IDictionary<string, string> env, string args = "", Action<string> prepareHome = null)
         {
             Home = Path.Combine(Path.GetTempPath(), "service-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Home, "conf"));
             Directory.CreateDirectory(Path.Combine(Home, "log"));
+            if (prepareHome != null)
+            {
+                prepareHome(Home);
+            }
             outputFile = Path.Combine(Home, "gateway.out");
 
             var info = new ProcessStartInfo("/bin/sh");

@@ -141,11 +141,14 @@ namespace Service.Tests
         [Fact]
         public void WithoutGatewayJavaHomeTheJavaUnderKwicHomeIsRun()
         {
-            using (var run = new ServiceRun(Env("GATEWAY_JAVA_HOME", null)))
+            Action<string> installJava = home =>
             {
-                string bin = Path.Combine(run.Home, "ext", "java", "bin");
+                string bin = Path.Combine(home, "ext", "java", "bin");
                 Directory.CreateDirectory(bin);
                 File.Copy(Path.Combine(ServiceRun.JavaStandIn, "bin", "java.exe"), Path.Combine(bin, "java.exe"));
+            };
+            using (var run = new ServiceRun(Env("GATEWAY_JAVA_HOME", null), "", installJava))
+            {
                 Assert.True(run.WaitForGateway(), run.Log);
                 Assert.Contains("gatewayJavaHome: " + run.Home + "\\ext\\java", run.Log);
                 Assert.Equal(MainClass, run.GatewayOutput.Last());
