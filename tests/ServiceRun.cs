@@ -99,7 +99,7 @@ namespace Service.Tests
             return stat != "" && !stat.Substring(stat.LastIndexOf(')') + 1).TrimStart().StartsWith("Z");
         }
 
-        public static bool WaitFor(Func<bool> condition)
+        static bool WaitFor(Func<bool> condition)
         {
             var clock = Stopwatch.StartNew();
             while (!condition())
