@@ -333,10 +333,14 @@ namespace Service
         // Log messages
         public static void Log(string logMessage, TextWriter w)
         {
-            // The timestamp uses the current culture's date format.
-            w.Write("{0}", DateTime.Now);
-            w.WriteLine("  :{0}", logMessage);
-            w.Flush();
+            // The timestamp uses the current culture's date format. GatewayExited logs on a pool
+            // thread, so writes to the shared writer are taken one at a time.
+            lock (w)
+            {
+                w.Write("{0}", DateTime.Now);
+                w.WriteLine("  :{0}", logMessage);
+                w.Flush();
+            }
         }
 
         // Unexpected error responses
