@@ -15,6 +15,7 @@ namespace Service.Tests
     public sealed class ServiceRun : IDisposable
     {
         public static readonly string ServiceExe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Service.exe");
+        public const string MainClass = "org.norvalin.gateway.server.WindowsMain";
         public static readonly string JavaStandIn = Path.Combine(RepoRoot(), "stubs", "java");
 
         public readonly string Home;
@@ -83,7 +84,7 @@ namespace Service.Tests
         // the service has ended.
         public bool WaitForGateway()
         {
-            return WaitFor(() => (GatewayOutput.Contains("org.norvalin.gateway.server.WindowsMain")
+            return WaitFor(() => (GatewayOutput.Contains(MainClass)
                 && Log.Contains("Gateway service PID: ")) || mono.HasExited);
         }
 

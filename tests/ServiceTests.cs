@@ -12,8 +12,6 @@ namespace Service.Tests
 {
     public class ServiceTests
     {
-        const string MainClass = "org.norvalin.gateway.server.WindowsMain";
-
         static Dictionary<string, string> Env(params string[] pairs)
         {
             var env = new Dictionary<string, string>();
@@ -37,13 +35,13 @@ namespace Service.Tests
                 Assert.Equal(new[] { "-Dfeature.a", "-Dfeature.b", "-Xmx512m" }, output.Skip(1).Take(3));
                 Assert.StartsWith("-DGATEWAY_CONFIG=" + run.Home, output[4]);
                 Assert.Equal(new[] { "-Dcom.norvalin.kwic.logging=on", "-XX:+HeapDumpOnOutOfMemoryError", "-cp" }, output.Skip(5).Take(3));
-                Assert.Equal(MainClass, output.Last());
+                Assert.Equal(ServiceRun.MainClass, output.Last());
 
                 string log = run.Log;
                 Assert.Contains("gatewayVersion: 7.1.2", log);
                 Assert.Contains("procFileName : " + ServiceRun.JavaStandIn + "\\bin\\java.exe", log);
                 Assert.Contains("procArguments: -Dfeature.a -Dfeature.b  -Xmx512m -DGATEWAY_CONFIG=", log);
-                Assert.Contains("-XX:+HeapDumpOnOutOfMemoryError -cp ..\\lib\\*;..\\lib\\ext\\* " + MainClass, log);
+                Assert.Contains("-XX:+HeapDumpOnOutOfMemoryError -cp ..\\lib\\*;..\\lib\\ext\\* " + ServiceRun.MainClass, log);
                 Assert.Contains("PPid:\t" + run.Pid + "\n", File.ReadAllText("/proc/" + run.GatewayPid + "/status"));
             }
         }
@@ -134,7 +132,7 @@ namespace Service.Tests
                 Assert.DoesNotContain("-XX:+HeapDumpOnOutOfMemoryError", output);
                 Assert.DoesNotContain("-Djava.library.path=/opt/lib", output);
                 Assert.Equal(new[] { "-Xss4m", "-cp" }, output.Reverse().Skip(2).Take(2).Reverse());
-                Assert.Equal(MainClass, output.Last());
+                Assert.Equal(ServiceRun.MainClass, output.Last());
             }
         }
 
@@ -151,7 +149,7 @@ namespace Service.Tests
             {
                 Assert.True(run.WaitForGateway(), run.Log);
                 Assert.Contains("gatewayJavaHome: " + run.Home + "\\ext\\java", run.Log);
-                Assert.Equal(MainClass, run.GatewayOutput.Last());
+                Assert.Equal(ServiceRun.MainClass, run.GatewayOutput.Last());
             }
         }
 
