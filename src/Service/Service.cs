@@ -25,9 +25,9 @@ namespace Service
         string gatewayLogDir = "";
         string javaLibPath = "";
         string workingDir = "";
-        static string javaHeap = " -XX:+HeapDumpOnOutOfMemoryError";
+        static string javaHeapDump = " -XX:+HeapDumpOnOutOfMemoryError";
         static string javaCp = " -cp ..\\lib\\*;..\\lib\\ext\\*";
-        static string javaMethod = " org.norvalin.gateway.server.WindowsMain";
+        static string javaMainClass = " org.norvalin.gateway.server.WindowsMain";
         /// <summary>
         /// Computed once when the type loads, so KWIC_HOME must already be set in the service's
         /// environment. If it is unset, the path becomes "\log\service.log" on the current drive.
@@ -173,13 +173,13 @@ namespace Service
         // Gateway home
         public void GetGatewayHome()
         {
-            string gatewayHomeService = "KWIC_HOME";
-            gatewayHome = Environment.GetEnvironmentVariable(gatewayHomeService);
+            string gatewayHomeEnvVar = "KWIC_HOME";
+            gatewayHome = Environment.GetEnvironmentVariable(gatewayHomeEnvVar);
             // Only logs the problem; startup continues with an empty home, so the paths built from
             // it become drive-relative.
             if (String.IsNullOrEmpty(gatewayHome))
             {
-                Log("ERROR: Environment variable " + gatewayHomeService + " not set.", w);
+                Log("ERROR: Environment variable " + gatewayHomeEnvVar + " not set.", w);
                 return;
             }
         }
@@ -233,18 +233,18 @@ namespace Service
         // Java Opts
         private void GetGatewayJavaOpts()
         {
-            string bufferGatewayJavaOpts = Environment.GetEnvironmentVariable("GATEWAY_JAVA_OPTS");
-            if (String.IsNullOrEmpty(bufferGatewayJavaOpts))
+            string gatewayJavaOptsEnvVal = Environment.GetEnvironmentVariable("GATEWAY_JAVA_OPTS");
+            if (String.IsNullOrEmpty(gatewayJavaOptsEnvVal))
             {
                 // javaLibPath is inserted as written, so it must already be a complete JVM option
                 // if it is set.
-                gatewayJavaOpts = javaLibPath + javaHeap + javaCp + javaMethod;
+                gatewayJavaOpts = javaLibPath + javaHeapDump + javaCp + javaMainClass;
             }
             else
             {
                 // User-supplied Java options replace the heap-dump flag and the library path. The
                 // classpath and main class are always appended.
-                gatewayJavaOpts = bufferGatewayJavaOpts + javaCp + javaMethod;
+                gatewayJavaOpts = gatewayJavaOptsEnvVal + javaCp + javaMainClass;
             }
         }
 
