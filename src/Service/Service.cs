@@ -94,8 +94,7 @@ namespace Service
                 // GatewayExited decides whether the exit was expected.
                 proc.Exited += new EventHandler(GatewayExited);
                 proc.Start();
-                int gatewayPid = proc.Id;
-                Log("Gateway service PID: " + gatewayPid, w);
+                Log("Gateway service PID: " + proc.Id, w);
             }
             catch (InvalidOperationException)
             {
@@ -140,8 +139,7 @@ namespace Service
                 // Kill does not wait for the process to end, and ExitCode can only be read once it
                 // has.
                 proc.WaitForExit();
-                int procExitCode = proc.ExitCode;
-                Log("Post proc. Exit Code: " + procExitCode, w);
+                Log("Post proc. Exit Code: " + proc.ExitCode, w);
                 Log("-------------------------------", w);
                 Log("-------------------------------", w);
                 // The writer is left open: GatewayExited can still be logging on another thread.
@@ -187,7 +185,6 @@ namespace Service
         // Gateway Opts
         private void GetGatewayOpts()
         {
-            string gatewayLogFolder = gatewayHome + "\\log";
             string gatewayConfig = gatewayHome + "\\conf\\kwic-config.xml";
             string gatewayOptsEnvVal = Environment.GetEnvironmentVariable("GATEWAY_OPTS");
             if (String.IsNullOrEmpty(gatewayOptsEnvVal))
@@ -219,11 +216,9 @@ namespace Service
             {
                 // "a, b" becomes "-Dfeature.a -Dfeature.b ". Empty items such as "a,,b" produce a
                 // bare "-Dfeature." entry.
-                string[] split = gatewayFeatures.Split(',');
-                string[] trimmed = split.Select(sValue => sValue.Trim()).ToArray();
+                string[] trimmed = gatewayFeatures.Split(',').Select(sValue => sValue.Trim()).ToArray();
                 gatewayFeatures = "";
-                int iTrim = trimmed.Length;
-                for (int i = 0; i < iTrim; i++)
+                for (int i = 0; i < trimmed.Length; i++)
                 {
                     gatewayFeatures = gatewayFeatures + "-Dfeature." + trimmed[i] + " ";
                 }
