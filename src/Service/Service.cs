@@ -147,8 +147,7 @@ namespace Service
             catch (Exception e)
             {
                 Log("WARNING: unable to stop gateway service - " + e.Message, w);
-                // Hard exit with -1. The writer is not closed on this path, but every Log call
-                // flushes, so nothing written is lost.
+                // Hard exit with -1. Every Log call flushes, so nothing written is lost.
                 Environment.Exit(-1);
             }
         }
